@@ -47,3 +47,18 @@ public sealed record DeviceSummary(
 /// writes it in ISO 8601 form.
 /// </summary>
 public sealed record TicketResponse(string Ticket, DateTimeOffset ExpiresAt);
+
+/// <summary>
+/// One relay audit record; RemoteAddress is null when the relay could not tell the caller's
+/// address.
+/// </summary>
+public sealed record AuditEntry(
+    DateTimeOffset Timestamp,
+    string DeviceId,
+    string Action,
+    string? RemoteAddress);
+
+/// <summary>
+/// The body of every refused relay call; Message is shown to the user as it stands.
+/// </summary>
+public sealed record ApiError(string Message);

@@ -1,4 +1,4 @@
-namespace PelsaLio.Operator;
+namespace PelsaLio.Protocol;
 
 public static class RelayUri
 {
