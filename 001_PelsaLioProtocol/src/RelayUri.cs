@@ -22,7 +22,7 @@ public static class RelayUri
 
     /// <summary>
     /// Maps https to wss and http to ws, so the socket keeps the transport security the API check
-    /// required.
+    /// required; the path is appended to the relay's base path, as the API calls' paths are.
     /// </summary>
     public static Uri WebSocket(string value, string path)
     {
@@ -30,7 +30,7 @@ public static class RelayUri
         return new UriBuilder(http)
         {
             Scheme = http.Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
-            Path = path.TrimStart('/'),
+            Path = http.AbsolutePath + path.TrimStart('/'),
             Query = string.Empty,
         }.Uri;
     }
