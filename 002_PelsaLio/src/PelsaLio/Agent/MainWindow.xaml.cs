@@ -110,6 +110,8 @@ public partial class MainWindow : Window
             EnrollButton.Content = "Компьютер зарегистрирован";
             PauseButton.IsEnabled = true;
             ResetButton.IsEnabled = true;
+            // A pause from before a reset would otherwise still label the button.
+            UpdateAccessControls();
             StartConnection(_configuration);
         }
         catch (Exception error)
@@ -256,7 +258,7 @@ public partial class MainWindow : Window
         return (Brush)FindResource(key);
     }
 
-    private void ShowFromTray()
+    internal void ShowFromTray()
     {
         Show();
         WindowState = WindowState.Normal;
