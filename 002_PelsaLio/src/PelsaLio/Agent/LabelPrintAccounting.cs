@@ -7,6 +7,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
+using PelsaLio.Protocol;
 
 namespace PelsaLio.Agent;
 
@@ -57,8 +58,33 @@ public static class LabelPrintAccounting
         {
             try
             {
-                // An empty ledger yields an empty printer name.
-                var jobs = SpoolJobs.Read(Ledger.Snapshot().Select(j => j.Printer).Distinct().FirstOrDefault() ?? "");
+                var tracked = Ledger.Snapshot().Jobs;
+                foreach (var printer in tracked.Select(j => j.Printer).Distinct())
+                {
+                    // One printer that cannot be read (removed, spooler error) must not hold back
+                    // the others.
+                    try
+                    {
+                        var queue = SpoolJobs.Read(printer);
+                        foreach (var job in tracked.Where(j => j.Printer == printer))
+                        {
+                            // A job gone from the queue before Windows reported it printed counts
+                            // as unconfirmed.
+                            if (!queue.TryGetValue(job.Document, out var spooled))
+                                Ledger.Count(job, false);
+                            else if (job.Counted || LabelUsagePolicy.IsConfirmed(
+                                         printer, spooled.Status, spooled.TotalPages, spooled.PagesPrinted))
+                            {
+                                // Counted before the release, so a failed release retries
+                                // without counting the label twice.
+                                Ledger.Count(job, true);
+                                SpoolJobs.Command(printer, job.JobId, 9);
+                                Ledger.Forget(job);
+                            }
+                        }
+                    }
+                    catch { }
+                }
             }
             catch { }
             // The delay is 250 ms between polls. Cancellation ends the wait by throwing

@@ -39,6 +39,17 @@ public static partial class LabelPrintingHealth
             }
     }
 
+    /// <summary>The failure Save wrote last; a missing or unreadable file means none.</summary>
+    internal static Failure? Load()
+    {
+        try { return JsonSerializer.Deserialize<Failure>(File.ReadAllText(FilePath)); }
+        catch (Exception exception) when (
+            exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
+        }
+    }
+
     private static void Save()
     {
         try

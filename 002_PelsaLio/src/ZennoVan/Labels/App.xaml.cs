@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ZennoVan.Labels;
+
+public partial class App : Application
+{
+}
