@@ -18,7 +18,7 @@ public sealed record CellDetection(
     /// </summary>
     public CellObservation? SelectChange(CellDetection current, string scannedCode = "", DateTime? scannedAt = null)
     {
-        if (Mode != current.Mode || Mode is CellObservationMode.Unavailable or CellObservationMode.Form)
+        if (Mode != current.Mode || Mode is CellObservationMode.OzonUnavailable or CellObservationMode.Form)
         {
             return null;
         }

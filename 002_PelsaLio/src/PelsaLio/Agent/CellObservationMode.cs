@@ -10,4 +10,5 @@ public enum CellObservationMode
     OzonIntake,
     OzonUnavailable,
     OzonIntakeIncomplete,
+    Form,
 }

@@ -113,7 +113,7 @@ public static partial class OzonIntakeCellParser
         if (!manual && !damage && !ozon)
             return null;
 
-        var unknown = new CellDetection(CellObservationMode.Unknown, Array.Empty<CellObservation>(), null);
+        var unknown = new CellDetection(CellObservationMode.OzonUnavailable, Array.Empty<CellObservation>(), null);
         var foundCount = ReadFoundCount(visible);
         // Both intake actions identify the screen on their own; a single action
         // additionally needs the Ozon page, a readable counter, the intake
