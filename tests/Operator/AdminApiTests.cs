@@ -21,7 +21,7 @@ public sealed class AdminApiTests
     }
 
     [Fact]
-    public async Task Lists_the_device_issues_a_ticket_and_reads_the_audit_newest_first()
+    public async Task ListsTheDeviceIssuesATicketAndReadsTheAuditNewestFirst()
     {
         await using var relay = await RelayHost.StartAsync();
         var deviceId = await EnrollAsync(relay, "Пункт выдачи 1");
@@ -39,7 +39,7 @@ public sealed class AdminApiTests
     }
 
     [Fact]
-    public async Task Revoke_removes_the_device_and_is_audited()
+    public async Task RevokeRemovesTheDeviceAndIsAudited()
     {
         await using var relay = await RelayHost.StartAsync();
         var deviceId = await EnrollAsync(relay, "Пункт выдачи 2");
@@ -52,7 +52,7 @@ public sealed class AdminApiTests
     }
 
     [Fact]
-    public async Task A_refused_call_shows_the_servers_message()
+    public async Task ARefusedCallShowsTheServersMessage()
     {
         await using var relay = await RelayHost.StartAsync();
         var api = new AdminApi(relay.Url, relay.AdminToken + "x");
@@ -64,11 +64,11 @@ public sealed class AdminApiTests
     [Theory]
     [InlineData("https://relay.example", " ", "Введите токен администратора.")]
     [InlineData("http://relay.example", "token", "Укажите корректный адрес HTTPS. HTTP разрешён только для localhost.")]
-    public void Bad_settings_are_refused_before_any_request(string relayUrl, string token, string message)
+    public void BadSettingsAreRefusedBeforeAnyRequest(string relayUrl, string token, string message)
         => Assert.Equal(message, Assert.Throws<InvalidOperationException>(() => new AdminApi(relayUrl, token)).Message);
 
     [Fact]
-    public void Audit_rows_name_known_actions_and_keep_unknown_ones()
+    public void AuditRowsNameKnownActionsAndKeepUnknownOnes()
     {
         var at = DateTimeOffset.UtcNow;
         var known = AuditEntryViewModel.FromEntry(new AuditEntry(at, "d", "session.ticket-issued", "127.0.0.1"));
