@@ -197,7 +197,9 @@ public sealed class IpeyeRecorderManager
                     Convert.FromHexString(command.InstallerSha256)))
             {
                 // The file is deleted here because the caller never receives the path when the
-                // hash does not match.
+                // hash does not match; the verify stream is closed first, as Windows keeps an open
+                // file from being deleted.
+                await verify.DisposeAsync();
                 TryDelete(path);
                 throw new InvalidDataException("Контрольная сумма установщика IPEYE не совпала.");
             }
@@ -267,7 +269,8 @@ public sealed class IpeyeRecorderManager
             using var document = await JsonDocument.ParseAsync(body, cancellationToken: cancellationToken);
             var root = document.RootElement;
             if (!root.TryGetProperty("status", out var status) ||
-                (status.ValueKind != JsonValueKind.True && (!status.TryGetInt32(out var code) || code == 0)))
+                (status.ValueKind != JsonValueKind.True &&
+                 (status.ValueKind != JsonValueKind.Number || !status.TryGetInt32(out var code) || code == 0)))
                 return new(false, null);
             if (!root.TryGetProperty("message", out var message) || message.ValueKind != JsonValueKind.Array)
                 return new(true, null);

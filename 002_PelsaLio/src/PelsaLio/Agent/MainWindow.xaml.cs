@@ -133,9 +133,19 @@ public partial class MainWindow : Window
     {
         if (_configuration is null) return;
         _accessAllowed = !_accessAllowed;
+        FormErrorText.Visibility = Visibility.Collapsed;
         // The access flag is persisted, so a pause survives a restart.
         _configuration = _configuration with { AccessAllowed = _accessAllowed };
-        await AgentConfigStore.SaveAsync(_configuration);
+        try
+        {
+            await AgentConfigStore.SaveAsync(_configuration);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            // The change still holds until the agent restarts, so the controls below show it.
+            FormErrorText.Text = "Не удалось сохранить состояние доступа: " + error.Message;
+            FormErrorText.Visibility = Visibility.Visible;
+        }
         UpdateAccessControls();
         // Resuming calls nothing on the connection; it picks the flag up through the lambda passed
         // to RunAsync.
