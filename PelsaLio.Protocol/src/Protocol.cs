@@ -163,7 +163,7 @@ public static class ChunkedUpdate
     {
         if (manifest.Format != 1 || !ValidHash(manifest.Sha256) ||
             manifest.Sha256 != expectedHash || manifest.Size != expectedSize ||
-            manifest.Size is < 1 or > 512L * 1024 * 1024 ||
+            manifest.Size is < 1 or > AgentUpdatePolicy.MaximumBytes ||
             manifest.Chunks is not { Length: > 0 and <= 4096 })
             throw new InvalidDataException("Invalid chunk manifest");
         long total = 0;
@@ -203,7 +203,7 @@ public static class ChunkedUpdate
         // Chunk hashes are compared as lower-case hex, so the expected hash is lowered before
         // ValidHash and the URL are built.
         expectedHash = expectedHash.ToLowerInvariant();
-        if (!ValidHash(expectedHash) || expectedSize is < 1 or > 512L * 1024 * 1024 ||
+        if (!ValidHash(expectedHash) || expectedSize is < 1 or > AgentUpdatePolicy.MaximumBytes ||
             root.Scheme != Uri.UriSchemeHttps || root.UserInfo.Length != 0 ||
             root.Query.Length != 0 || root.Fragment.Length != 0 || !root.AbsolutePath.EndsWith('/'))
             throw new InvalidDataException("Invalid update origin or release");
@@ -225,7 +225,7 @@ public static class ChunkedUpdate
         {
             var built = new Dictionary<string, (long Offset, int Size)>();
             // Installed files over 512 MB are not indexed, so every chunk is downloaded.
-            if (local is not null && local.Length <= 512L * 1024 * 1024)
+            if (local is not null && local.Length <= AgentUpdatePolicy.MaximumBytes)
                 foreach (var existing in Split(local, token))
                     built.TryAdd(Hash(existing.Bytes), (existing.Offset, existing.Bytes.Length));
             return built;
@@ -303,7 +303,7 @@ public static class ControlEnvelope
         type = null;
         // Payloads over 64 KB are rejected before parsing. MaxDepth 16 limits nesting, and both
         // limits bound the work spent on each message.
-        if (payload.Length > 64 * 1024) return false;
+        if (payload.Length > Wire.MaxControlMessageBytes) return false;
         try
         {
             using var document = JsonDocument.Parse(payload, new JsonDocumentOptions { MaxDepth = 16 });
