@@ -49,9 +49,9 @@ internal static partial class OzonIntakeOcrPolicy
             if (rectangle is { Width: > 0, Height: > 0 }) result.Add(new OzonOcrRegion(rectangle, counter));
         }
         add(header[0].heading.X - scale * 0.45, firstBoundary - scale * 3.4, scale * 7.22, scale * 1.56, counter: true);
-        foreach (var (stamp, edit) in cells.Take(12))
+        foreach (var (cell, cellEdits) in cells.Take(12))
         {
-            var row = edit[0];
+            var row = cellEdits[0];
             add(header[0].heading.X + scale * 4.2, row.Y - row.Height * 1.9, scale * 12.2, row.Height * 2.5);
         }
         foreach (var error in errors.Take(12))
@@ -88,20 +88,20 @@ internal static partial class OzonIntakeOcrPolicy
             .Where(value => value.match.Success && headings.Any(heading => tabs.Any(tab => IsIntakeHeader(heading, tab, value.box, actions)))),
             value => value.box, value => value.match.Groups[1].Value);
         if (counters is not [{ box.Confidence: >= NumberConfidence } counter] || HasAdjacentDigits(counter.box, visible)) return null;
-        if (!int.TryParse(counter.match.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var metadata)) return null;
+        if (!int.TryParse(counter.match.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var foundCount)) return null;
         var left = counter.box.X - counter.box.Height * 2;
-        var leftmostScannerX = counter.box.X + Math.Max(counter.box.Height * 16, width * 0.14);
+        var stampColumnRight = counter.box.X + Math.Max(counter.box.Height * 16, width * 0.14);
         var right = counter.box.X + width * 0.34;
         var belowCounter = spans.Where(box => box.Y >= counter.box.Y + counter.box.Height).ToArray();
-        var stamps = belowCounter.Where(box => box.X >= left && box.X <= leftmostScannerX).ToArray();
-        var sameColumn = belowCounter.Where(box => box.X >= right).ToArray();
+        var stamps = belowCounter.Where(box => box.X >= left && box.X <= stampColumnRight).ToArray();
+        var rightColumn = belowCounter.Where(box => box.X >= right).ToArray();
         var times = Coalesce(stamps.Select(box => (box, value: ReadTimestamp(box.Text))).Where(item => item.value is not null),
             item => item.box, item => item.value).OrderBy(item => item.box.Y).ToArray();
-        var editControls = sameColumn.Select(box => (box, match: CellPattern().Match(box.Text))).Where(item => item.match.Success).ToArray();
-        var edits = sameColumn.Where(box => Is(box.Text, "Изменить")).ToArray();
+        var cellLabels = rightColumn.Select(box => (box, match: CellPattern().Match(box.Text))).Where(item => item.match.Success).ToArray();
+        var edits = rightColumn.Where(box => Is(box.Text, "Изменить")).ToArray();
         var errors = stamps.Where(box => IsError(box.Text)).ToArray();
-        if (metadata == 0)
-            return times.Length + editControls.Length + edits.Length + errors.Length == 0
+        if (foundCount == 0)
+            return times.Length + cellLabels.Length + edits.Length + errors.Length == 0
                 ? new CellDetection(CellObservationMode.OzonIntake, Array.Empty<CellObservation>(), 0)
                 : Incomplete;
         if (times.Length == 0 || !StartsAtTop(counter.box, times[0].box, height)) return Incomplete;
@@ -109,31 +109,31 @@ internal static partial class OzonIntakeOcrPolicy
         var rows = new List<(OcrWordBox box, CellObservation observation)>();
         foreach (var (stampBox, value) in times)
         {
-            var edit = edits.Where(box => IsEditForStamp(box, stampBox)).ToArray();
-            var error = errors.Where(box => IsErrorForStamp(box, stampBox)).ToArray();
-            if (edit.Length + error.Length > 1 || stampBox.Confidence < NumberConfidence
+            var stampEdits = edits.Where(box => IsEditForStamp(box, stampBox)).ToArray();
+            var stampErrors = errors.Where(box => IsErrorForStamp(box, stampBox)).ToArray();
+            if (stampEdits.Length + stampErrors.Length > 1 || stampBox.Confidence < NumberConfidence
                 || HasAdjacentDigits(stampBox, visible)) continue;
-            if (error is [{ Confidence: >= LabelConfidence } error1] && used.Add(error1)) rows.Add((stampBox, new CellObservation(string.Empty, null, value)));
-            else if (edit is [{ Confidence: >= EditConfidence } edit1]
-                && editControls.Where(cell => IsCellForStamp(cell.box, edit1, stampBox)).ToArray() is [var cell1]
-                && !HasAdjacentDigits(cell1.box, visible))
+            if (stampErrors is [{ Confidence: >= LabelConfidence } error] && used.Add(error)) rows.Add((stampBox, new CellObservation(string.Empty, null, value)));
+            else if (stampEdits is [{ Confidence: >= EditConfidence } edit]
+                && cellLabels.Where(cell => IsCellForStamp(cell.box, edit, stampBox)).ToArray() is [var cellLabel]
+                && !HasAdjacentDigits(cellLabel.box, visible))
             {
-                var kind = Is(cell1.match.Groups[1].Value, "Возврат") ? "Возврат" : cell1.match.Groups[1].Value;
-                if (Is(cell1.match.Groups[1].Value, "Возврат") ? cell1.box.Confidence < LabelConfidence
-                    : cell1.box.Confidence < NumberConfidence) continue;
-                if (!used.Add(cell1.box) || !used.Add(edit1)) return Incomplete;
-                rows.Add((stampBox, new CellObservation(kind + "-" + cell1.match.Groups[2].Value, null, value)));
+                var kind = Is(cellLabel.match.Groups[1].Value, "Возврат") ? "Возврат" : cellLabel.match.Groups[1].Value;
+                if (Is(cellLabel.match.Groups[1].Value, "Возврат") ? cellLabel.box.Confidence < LabelConfidence
+                    : cellLabel.box.Confidence < NumberConfidence) continue;
+                if (!used.Add(cellLabel.box) || !used.Add(edit)) return Incomplete;
+                rows.Add((stampBox, new CellObservation(kind + "-" + cellLabel.match.Groups[2].Value, null, value)));
             }
         }
-        if (rows.Count == 0 || rows.Count > metadata || rows[0].box != times[0].box) return Incomplete;
-        var fragment = times.Select(item => item.box).Except(rows.Select(row => row.box)).Concat(editControls.Select(cell => cell.box)
+        if (rows.Count == 0 || rows.Count > foundCount || rows[0].box != times[0].box) return Incomplete;
+        var fragment = times.Select(item => item.box).Except(rows.Select(row => row.box)).Concat(cellLabels.Select(cell => cell.box)
             .Concat(edits).Concat(errors).Where(box => !used.Contains(box))).MinBy(box => box.Y);
         if (fragment is not null)
         {
             rows = rows.TakeWhile(row => row.box.Y + row.box.Height <= fragment.Y).ToList();
-            if (rows.Count < 2 || rows.Count >= metadata) return Incomplete;
+            if (rows.Count < 2 || rows.Count >= foundCount) return Incomplete;
         }
-        return new CellDetection(CellObservationMode.OzonIntake, rows.Select(row => row.observation).ToArray(), metadata);
+        return new CellDetection(CellObservationMode.OzonIntake, rows.Select(row => row.observation).ToArray(), foundCount);
     }
 
     private static bool IsInImage(OcrWordBox word, int width, int height)
