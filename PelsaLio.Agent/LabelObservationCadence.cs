@@ -7,7 +7,7 @@ namespace PelsaLio.Agent;
 public sealed class LabelObservationCadence
 {
     const int BurstIntervalMilliseconds = 50;
-    const int NormalIntervalMilliseconds = 200;
+    internal const int NormalIntervalMilliseconds = 200;
 
     int _pendingScans;
 

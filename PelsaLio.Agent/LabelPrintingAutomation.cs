@@ -20,20 +20,10 @@ public sealed class LabelPrintingAutomation : IDisposable
     private readonly SemaphoreSlim _observeSoon = new(0);
     private readonly LabelObservationCadence _cadence = new();
     private readonly WbScreenOcr _screenOcr = new();
-    private readonly object _claimedRevisionsGate = new();
+    private readonly object _claimedPrintsGate = new();
     private readonly Queue<PrintClaim> _claimedPrints = new();
     private readonly HashSet<PrintClaim> _claimedPrintSet = [];
-    private volatile LabelPrintingSettings _settings = new(
-        false,
-        "",
-        40,
-        20,
-        4500,
-        "",
-        0,
-        false,
-        true,
-        null);
+    private volatile LabelPrintingSettings _settings = new();
     private ObservationState? _observations;
     private ObservationFrame? _baselineBeforeBurst;
     private nint _burstWindow;
@@ -200,13 +190,12 @@ public sealed class LabelPrintingAutomation : IDisposable
         var latest = current?.Current;
         // An OCR-read Ozon baseline gets a wider pre-scan grace; otherwise
         // fall back to the latest frame if it is recent enough.
-        var baseline = IsFresh(ozon, _burstWindow, started,
-                               TimeSpan.FromSeconds(ozon?.FromOcr == true ? 5 : 3))
+        _baselineBeforeBurst = IsFresh(ozon, _burstWindow, started,
+                                       TimeSpan.FromSeconds(ozon?.FromOcr == true ? 5 : 3))
             ? ozon
             : IsFresh(latest, _burstWindow, started, TimeSpan.FromSeconds(2))
                 ? latest
                 : null;
-        _baselineBeforeBurst = baseline;
     }
 
     private static bool IsFresh(
@@ -258,7 +247,7 @@ public sealed class LabelPrintingAutomation : IDisposable
                 // frames, but never let those frames compare WB or stale Ozon rows.
                 bool ozonHistory = detectionRead.IsOzon &&
                                    (detectionRead.Detection?.Mode != CellObservationMode.OzonIntake ||
-                                    (previousOzon?.FromOcr == true && _cadence.IntervalMilliseconds < 200));
+                                    (previousOzon?.FromOcr == true && _cadence.IntervalMilliseconds < LabelObservationCadence.NormalIntervalMilliseconds));
                 if (ozonHistory && ReferenceEquals(_settings, settings))
                 {
                     // Precede the whole adaptive OCR read: under Windows.Media.Ocr
@@ -341,7 +330,7 @@ public sealed class LabelPrintingAutomation : IDisposable
                 // scan burst to supersede the wait immediately.
                 await _observeSoon.WaitAsync(
                     ozonHistory
-                        ? (interval >= 200 ? 750 : 100)
+                        ? (interval >= LabelObservationCadence.NormalIntervalMilliseconds ? 750 : 100)
                         : interval,
                     cancellationToken);
             }
@@ -590,7 +579,7 @@ public sealed class LabelPrintingAutomation : IDisposable
 
     private bool TryClaimPrint(PrintClaim claim)
     {
-        lock (_claimedRevisionsGate)
+        lock (_claimedPrintsGate)
         {
             // A claim already printed returns false, so the same receipt or revision seen by
             // overlapping scans or later frames queues at most one label.
