@@ -7,8 +7,8 @@ namespace PelsaLio.Agent;
 /// </summary>
 public sealed class BarcodeScanClassifier
 {
-    private const int EnterKey = 0x0D;
-    private const int BurstIdleMilliseconds = 180;
+    internal const int EnterKey = 0x0D;
+    internal const int BurstIdleMilliseconds = 180;
 
     private readonly List<long> _keyTimes = new();
 

@@ -15,10 +15,7 @@ public sealed class BarcodeScannerMonitor : IDisposable
     private const int KeyDown = 0x0100;
     private const int SystemKeyDown = 0x0104;
     private const int Quit = 0x0012;
-    private const int EnterKey = 0x0D;
     private const uint Injected = 0x10;
-    // The classifier's own idle limit: a character key after a longer pause begins a new burst.
-    private const int BurstIdleMilliseconds = 180;
 
     private readonly object _gate = new();
     private readonly BarcodeScanClassifier _classifier = new();
@@ -99,7 +96,8 @@ public sealed class BarcodeScannerMonitor : IDisposable
         }
         else if (BarcodeScanClassifier.IsScannerCharacterKey(key))
         {
-            if (_burst.Length == 0 || time - _lastCharacterAt is < 0 or > BurstIdleMilliseconds)
+            // The classifier's own idle limit: a character key after a longer pause begins a new burst.
+            if (_burst.Length == 0 || time - _lastCharacterAt is < 0 or > BarcodeScanClassifier.BurstIdleMilliseconds)
             {
                 _burst.Clear();
                 BurstStarted?.Invoke();
@@ -107,7 +105,7 @@ public sealed class BarcodeScannerMonitor : IDisposable
             _burst.Append(Character(key));
             _lastCharacterAt = time;
         }
-        else if (key == EnterKey || !BarcodeScanClassifier.IsModifierKey(key))
+        else if (key == BarcodeScanClassifier.EnterKey || !BarcodeScanClassifier.IsModifierKey(key))
         {
             _burst.Clear();
         }
