@@ -32,7 +32,7 @@ public static class AgentUpdater
         // Metadata gets its own 20-second limit so a stalled relay fails fast instead of holding
         // the 15-minute budget.
         metadataCancellation.CancelAfter(TimeSpan.FromSeconds(20));
-        using var response = await http.GetAsync(new Uri(root, "agent-release.json"), HttpCompletionOption.ResponseHeadersRead, metadataCancellation.Token);
+        using var response = await http.GetAsync(new Uri(root, AgentUpdatePolicy.ManifestName), HttpCompletionOption.ResponseHeadersRead, metadataCancellation.Token);
         if (response.StatusCode != System.Net.HttpStatusCode.OK)
             throw new IOException($"Не удалось проверить обновление: HTTP {(int)response.StatusCode}.");
         await using var metadataStream = await response.Content.ReadAsStreamAsync(metadataCancellation.Token);
@@ -84,7 +84,7 @@ public static class AgentUpdater
                 return output;
             }
             using var download = await http.GetAsync(
-                new Uri(root, "PelsaLio-Agent-win-x64.exe"), HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                new Uri(root, AgentUpdatePolicy.ExecutableName), HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             // A declared Content-Length must match the published size; a missing length is allowed
             // and the byte count is enforced while reading.
             if (download.StatusCode != System.Net.HttpStatusCode.OK

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace PelsaLio.Agent;
 
-public static partial class LabelPrintingHealth
+public static class LabelPrintingHealth
 {
     private static readonly object Gate = new();
     private static readonly string FilePath = Path.Combine(
