@@ -92,17 +92,17 @@ public partial class LabelsWindow : Window
             LabelUsageText.Visibility = Visibility.Visible;
             try
             {
-                var p = LabelPrintAccounting.Ledger.Snapshot().Printers;
+                var printers = LabelPrintAccounting.Ledger.Snapshot().Printers;
                 var selected = Printer.SelectedItem as string ?? _printing.Settings.PrinterName;
                 // An empty name is used when neither a selection nor a saved printer exists, so
                 // the lookup still runs and falls back to the zero count.
-                var u = p.FirstOrDefault(m => m.PrinterId == PelsaLio.Agent.LabelUsageLedger.PrinterId(selected ?? ""));
+                var usage = printers.FirstOrDefault(printer => printer.PrinterId == PelsaLio.Agent.LabelUsageLedger.PrinterId(selected ?? ""));
                 // When the printer has no ledger entry yet, the limit of 10 000 is shown as fully
                 // remaining.
-                LabelUsageText.Text = (u == null
+                LabelUsageText.Text = (usage == null
                     ? "Напечатано 0 / 10 000 · Осталось 10 000"
-                    : $"Напечатано {u.Used:N0} / 10 000 · Осталось {u.Remaining:N0}" +
-                      (u.Unconfirmed > 0 ? $" · без подтверждения: {u.Unconfirmed}" : "")) + "\nПо подтверждениям Windows";
+                    : $"Напечатано {usage.Used:N0} / 10 000 · Осталось {usage.Remaining:N0}" +
+                      (usage.Unconfirmed > 0 ? $" · без подтверждения: {usage.Unconfirmed}" : "")) + "\nПо подтверждениям Windows";
                 LabelUsageText.ToolTip = "Счётчик по статусу «Напечатано» Windows; точность зависит от драйвера принтера.";
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
@@ -307,7 +307,7 @@ public partial class LabelsWindow : Window
         finally { SetBusy(false); }
     }
 
-    private async void UsbPortClicked(object sender, RoutedEventArgs e)
+    private async void CheckSettingsClicked(object sender, RoutedEventArgs e)
     {
         // Checking is blocked during printing, and a settings error does not abort it: the message
         // is included in the report instead.
@@ -417,7 +417,7 @@ public partial class LabelsWindow : Window
             VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
             Margin = new System.Windows.Thickness(12)
         };
-        var w = new Window
+        var window = new Window
         {
             Owner = this,
             Title = "Диагностика OCR — без печати",
@@ -426,7 +426,7 @@ public partial class LabelsWindow : Window
             Content = box,
             WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner
         };
-        w.ShowDialog();
+        window.ShowDialog();
     }
 
     private void ShowReadyStatus()
@@ -448,7 +448,7 @@ public partial class LabelsWindow : Window
         SettingsPanel.IsEnabled = _ready && !_busy && !_displayedPrinting;
         StartStopButton.IsEnabled = UpdateButton.IsEnabled = _ready && !_busy;
         TestButton.IsEnabled = _ready && !_busy && !_displayedPrinting;
-        UsbPortButton.IsEnabled = _ready && !_busy && !_displayedPrinting;
+        CheckSettingsButton.IsEnabled = _ready && !_busy && !_displayedPrinting;
         StartStopButton.Content = _displayedPrinting ? "Остановить печать" : "Начать печать";
         SettingsPanel.ToolTip = _displayedPrinting ? "Чтобы изменить настройки, сначала остановите печать." : null;
     }
