@@ -386,9 +386,9 @@ public sealed class LabelPrintingAutomation : IDisposable
             SetStatus("Не удалось прочитать экран до сканирования. Этикетка не отправлена.");
             return null;
         }
-        bool baselineWaiting = !isWbCard &&
+        bool baselineUnavailable = !isWbCard &&
                                trigger.Baseline?.Detection.Mode == CellObservationMode.OzonUnavailable;
-        if (baselineWaiting)
+        if (baselineUnavailable)
         {
             SetStatus(trigger.Baseline!.FromOcr
                 ? "Экран «Приёмки» Ozon не распознан. Этикетка не отправлена."

@@ -220,14 +220,14 @@ public static partial class OzonIntakeCellParser
         && code.Y + code.Height * 0.5 >= cell.Y - cell.Height * 0.5
         && code.Y + code.Height * 0.5 <= edit.Y + edit.Height * 0.5;
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"^([0-9]{1,3}|Возврат)\s*[-‑–]\s*([0-9]{1,3})$", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^([0-9]{1,3}|Возврат)\s*[-‑–]\s*([0-9]{1,3})$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex CellPattern();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^Найдено\s*:\s*([0-9]{1,6})$", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^Найдено\s*:\s*([0-9]{1,6})$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex FoundCountPattern();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[0-9]{1,2}\s+[а-яё]+\s+[0-9]{2}:[0-9]{2}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^[0-9]{1,2}\s+[а-яё]+\s+[0-9]{2}:[0-9]{2}$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex TimestampPattern();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[A-Z0-9]+(?:[._/-][A-Z0-9]+)*$", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^[A-Z0-9]+(?:[._/-][A-Z0-9]+)*$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex ProductCodePattern();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(?:ШК(?:\s+ТОВАРА)?|ШТРИХ[\s-]*КОД|БАРКОД|КОД\s+ТОВАРА|(?:НОМЕР|КОД)\s+ОТПРАВЛЕНИЯ)(?:\s*[:№]\s*|\s+)(.+)$", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^(?:ШК(?:\s+ТОВАРА)?|ШТРИХ[\s-]*КОД|БАРКОД|КОД\s+ТОВАРА|(?:НОМЕР|КОД)\s+ОТПРАВЛЕНИЯ)(?:\s*[:№]\s*|\s+)(.+)$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex ProductCodeLabel();
 }
