@@ -44,7 +44,7 @@ public sealed record CellDetection(
             return null;
         }
 
-        string code = OzonIntakeCellParser.NormalizeProductCode(scannedCode);
+        string? code = OzonIntakeCellParser.NormalizeProductCode(scannedCode);
         // A top row with a parsed code belonging to another product is not this scan's row.
         if (first.ProductCode is not null && first.ProductCode != code)
         {
